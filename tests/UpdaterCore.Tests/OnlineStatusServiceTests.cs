@@ -56,14 +56,15 @@ namespace UpdaterCore.Tests
             using (var server = new LoopbackServer())
             {
                 server.Routes["/moved"] = response => { response.StatusCode = 302; response.RedirectLocation = "http://localhost:" + server.Address.Port + "/en/login"; };
-                // Each byte comes well within the request's own timeouts, so only the whole deadline ends it.
+                // The answer starts at once and each byte comes well within the request's own
+                // timeouts, so only the whole deadline ends it.
                 server.Routes["/slow"] = response =>
                 {
-                    response.ContentLength64 = 100;
-                    for (int i = 0; i < 100; i++) { response.OutputStream.Write(new byte[] { 32 }, 0, 1); Thread.Sleep(20); }
+                    response.ContentLength64 = 150;
+                    for (int i = 0; i < 150; i++) { response.OutputStream.Write(new byte[] { 32 }, 0, 1); Thread.Sleep(20); }
                 };
                 await Assert.ThrowsAsync<InvalidDataException>(() => new OnlineStatusService(new Uri(server.Address, "moved"), 5000, true).FetchAsync(CancellationToken.None));
-                await Assert.ThrowsAsync<TimeoutException>(() => new OnlineStatusService(new Uri(server.Address, "slow"), 200, true).FetchAsync(CancellationToken.None));
+                await Assert.ThrowsAsync<TimeoutException>(() => new OnlineStatusService(new Uri(server.Address, "slow"), 1000, true).FetchAsync(CancellationToken.None));
             }
         }
     }

@@ -36,7 +36,7 @@ namespace UpdaterCore
                     throw new System.IO.InvalidDataException("Неверная строка " + number + " в списке файлов обновления.");
                 string path = fields[2];
                 // Both separators are split, because Windows reads '\' as one too.
-                if (path[0] == '/' || path[0] == '\\' || System.IO.Path.IsPathRooted(path) || System.Array.IndexOf(path.Split('/', '\\'), "..") >= 0)
+                if (path[0] == '\\' || System.IO.Path.IsPathRooted(path) || System.Array.IndexOf(path.Split('/', '\\'), "..") >= 0)
                     throw new System.IO.InvalidDataException("Недопустимый путь в списке файлов обновления: " + path);
                 if (!paths.Add(path)) throw new System.IO.InvalidDataException("Файл указан дважды в списке файлов обновления: " + path);
                 manifest.files.Add(new Entry { Size = size, Sha256 = fields[1].ToLowerInvariant(), Path = path });

@@ -29,10 +29,9 @@ namespace UpdaterCore.Tests
             Task.Run(Serve);
         }
 
-        public void Serve(string path, string body) { Serve(path, Encoding.UTF8.GetBytes(body)); }
-
-        public void Serve(string path, byte[] body)
+        public void Serve(string path, string text)
         {
+            byte[] body = Encoding.UTF8.GetBytes(text);
             Routes[path] = response => { response.ContentLength64 = body.Length; response.OutputStream.Write(body, 0, body.Length); };
         }
 
@@ -42,7 +41,8 @@ namespace UpdaterCore.Tests
             {
                 HttpListenerContext context;
                 try { context = await listener.GetContextAsync(); } catch (Exception) { return; }
-                // A thread of its own, so a slow handler takes nothing from the pool that the client awaits on.
+                // A thread of its own, so a slow handler takes nothing from the pool that the client
+                // awaits on.
                 new Thread(() =>
                 {
                     try

@@ -265,10 +265,10 @@ namespace UpdaterInterface
                         double oy = Math.Max(0, Math.Max(box.Top + radius - py, py - box.Bottom + radius));
                         if (ox * ox + oy * oy <= radius * radius) continue;
                     }
-                    double door = 1 - shadow[o + 3] / 255.0;
+                    double remaining = 1 - shadow[o + 3] / 255.0;
                     for (int c = 0; c < 3; c++)
                     {
-                        pixels[o + c] = (byte)Math.Round(pixels[o + c] * door);
+                        pixels[o + c] = (byte)Math.Round(pixels[o + c] * remaining);
                     }
                 }
             }

@@ -145,7 +145,7 @@ namespace UpdaterCore
                 if (nameNode == null) continue;
                 // The badge subtree is excluded from the name text. Unknown names map to null and
                 // are ignored.
-                var name = Project(Clean(nameNode.Text(badge)));
+                var name = ServerKey(Clean(nameNode.Text(badge)));
                 if (name == null) continue;
                 string badgeValue = badge == null ? "" : Clean(badge.Text(null));
                 if (!System.Text.RegularExpressions.Regex.IsMatch(badgeValue, @"^[xх×]\s*(?:100[., ]000|100000)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant))
@@ -190,7 +190,7 @@ namespace UpdaterCore
         /// Entities are decoded first, so a non-breaking space collapses into one ordinary space.
         /// </summary>
         private static string Clean(string text) { return System.Text.RegularExpressions.Regex.Replace(System.Net.WebUtility.HtmlDecode(text ?? ""), @"\s+", " ").Trim(); }
-        private static string Project(string name)
+        private static string ServerKey(string name)
         {
             // Spaces are removed and case is ignored, so "Fires World" and "FIRESWORLD" both give
             // "fires".
@@ -276,13 +276,13 @@ namespace UpdaterCore
                     if (end == html.Length) break; offset = end + 1;
                     string token = html.Substring(next + 1, end - next - 1).Trim();
                     if (token.Length == 0 || token[0] == '!' || token[0] == '?') continue;
-                    bool close2 = token[0] == '/'; int p = close2 ? 1 : 0;
+                    bool closing = token[0] == '/'; int p = closing ? 1 : 0;
                     while (p < token.Length && char.IsWhiteSpace(token[p])) p++;
                     int n = p;
                     while (p < token.Length && (char.IsLetterOrDigit(token[p]) || token[p] == '-' || token[p] == ':')) p++;
                     if (p == n) continue;
                     string tag = token.Substring(n, p - n).ToLowerInvariant();
-                    if (close2)
+                    if (closing)
                     {
                         var match = current;
                         while (match != root && match.Tag != tag) match = match.Parent;
@@ -302,9 +302,9 @@ namespace UpdaterCore
                     current.Children.Add(node);
                     // Self-closing and void elements are born closed and never become current, so
                     // they add no depth.
-                    bool void_element = token.EndsWith("/", System.StringComparison.Ordinal) || "|area|base|br|col|embed|hr|img|input|link|meta|param|source|track|wbr|".Contains("|" + tag + "|");
-                    node.Closed = void_element;
-                    if (!void_element) { if (++depth > 128) throw new System.IO.InvalidDataException("HTML nesting too deep."); current = node; }
+                    bool voidElement = token.EndsWith("/", System.StringComparison.Ordinal) || "|area|base|br|col|embed|hr|img|input|link|meta|param|source|track|wbr|".Contains("|" + tag + "|");
+                    node.Closed = voidElement;
+                    if (!voidElement) { if (++depth > 128) throw new System.IO.InvalidDataException("HTML nesting too deep."); current = node; }
                 }
                 return root;
             }

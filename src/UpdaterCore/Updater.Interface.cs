@@ -1,5 +1,3 @@
-using UpdaterCore;
-
 namespace UpdaterCore
 {
     /// <summary>

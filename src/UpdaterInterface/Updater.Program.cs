@@ -24,8 +24,7 @@ namespace UpdaterInterface
                 e.Handled = true;
                 app.Shutdown(1);
             };
-            Launcher launcher = new Launcher(args);
-            app.Run(launcher);
+            app.Run(new Launcher(args));
         }
     }
 }
